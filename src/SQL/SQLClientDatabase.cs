@@ -15,9 +15,7 @@ namespace TBMultiFunctionLibrary.SQL
 
 		public SQLClientDatabase(string server, string db, string uid, string pass)
 		{
-			// Values are concatenated unescaped, so a semicolon in any argument ends that key and
-			// starts another.
-			ConnectionString = "Server="+server+";Database="+db+";UID="+uid+";pwd="+pass+";";
+			ConnectionString = new SqlConnectionStringBuilder { DataSource = server, InitialCatalog = db, UserID = uid, Password = pass }.ConnectionString;
 			Connection.ConnectionString = ConnectionString;
 		}
 
