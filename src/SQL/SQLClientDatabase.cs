@@ -50,10 +50,16 @@ namespace TBMultiFunctionLibrary.SQL
 			DataSet ds=new DataSet();
 			// Створюємо об`єкт SqlDataAdapter
 			SqlDataAdapter da=new SqlDataAdapter(Command);
-			// Заповнюємо наш DataSet даними з таблиці
-			da.Fill(ds);
-			//Закриваємо з'єднання
-			CloseConnection();
+			try
+			{
+				// Заповнюємо наш DataSet даними з таблиці
+				da.Fill(ds);
+			}
+			finally
+			{
+				//Закриваємо з'єднання
+				CloseConnection();
+			}
 			// The data set is fully filled before the connection closes, so it stays usable
 			// afterwards.
 			return ds;
@@ -71,10 +77,16 @@ namespace TBMultiFunctionLibrary.SQL
 			OpenConnection();
 			// Створюємо об`єкт SqlDataAdapter
 			SqlDataAdapter da=new SqlDataAdapter(Command);
-			// Заповнюємо наш DataSet даними з таблиці
-			da.Fill(ds);
-			//Закриваємо з'єднання
-			CloseConnection();
+			try
+			{
+				// Заповнюємо наш DataSet даними з таблиці
+				da.Fill(ds);
+			}
+			finally
+			{
+				//Закриваємо з'єднання
+				CloseConnection();
+			}
 			// Uses the command's own connection for filling, while opening and closing only this
 			// object's Connection.
 			return ds;
@@ -91,7 +103,15 @@ namespace TBMultiFunctionLibrary.SQL
 			SqlCommand Command = new SqlCommand(Sql, Connection);
 			// Виконуємо sql та отримане значення помещаємо у SqlDataReader
 			// З параметром CommandBehavior.CloseConnection закриваємо з'єдання, після виконання операції
-			return Command.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				return Command.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				CloseConnection();
+				throw;
+			}
 		}
 		///<summary>
 		/// SqlDataReader a dorr;
@@ -103,7 +123,15 @@ namespace TBMultiFunctionLibrary.SQL
 			Command.Connection.Open();
 			// Виконуємо sql та отримане значення помещаємо у SqlDataReader
 			// З параметром CommandBehavior.CloseConnection закриваємо з'єдання, після виконання операції
-			return Command.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				return Command.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				Command.Connection.Close();
+				throw;
+			}
 		}
 		///<summary>
 		/// Object a;
@@ -192,8 +220,8 @@ namespace TBMultiFunctionLibrary.SQL
 		{
 			DataSet ds=new DataSet();
 			SqlCommand Command = new SqlCommand(SPName,Connection);
-			// Parameters are added in list order; the same SqlParameter instance cannot belong to
-			// two commands at once.
+			// Parameters are added in list order and released after the call, so the same list can
+			// be passed again.
 			Command.CommandType=CommandType.StoredProcedure; 
 			if(Parameters != null)
 			{
@@ -211,6 +239,8 @@ namespace TBMultiFunctionLibrary.SQL
 			}
 			catch(Exception e)
 			{ throw e; }
+			finally
+			{ Command.Parameters.Clear(); }
 			return ds;
 		}
 
@@ -237,7 +267,15 @@ namespace TBMultiFunctionLibrary.SQL
 			// The caller must dispose the reader; with CloseConnection that also closes the shared
 			// Connection.
 			OpenConnection();
-			return Command.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				return Command.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				CloseConnection();
+				throw;
+			}
 		}
 
 		///<summary>
@@ -255,7 +293,7 @@ namespace TBMultiFunctionLibrary.SQL
 			// Создаем массив для написания в случае отмены транзакции
 			ArrayList command = new ArrayList(0); 
 			// Открываем соединение
-			Connection.Open();
+			OpenConnection();
 			// Запускаем транзакцию
 			SqlTransaction Transaction = Connection.BeginTransaction(IsolationLevel.Serializable, "Transaction");
 			// Every statement runs on the same connection and Serializable transaction, in array
