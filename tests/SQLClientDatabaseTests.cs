@@ -9,7 +9,7 @@ using Xunit;
 namespace TBMultiFunctionLibrary.Tests
 {
 	///<summary>
-	///Every job of SQLClientDatabase, run against the SQL Server stand-in started here.
+	///Every method of SQLClientDatabase, run against the SQL Server stand-in started here.
 	///</summary>
 	public class SQLClientDatabaseTests
 	{
